@@ -190,11 +190,20 @@ namespace NationalInstruments.Web
         public void UploadFileAsync(FileInfo file, string httpScheme, string destinationIP, string destinationPath, bool overwrite, Callback callback, Object state)
         {
             // The opened stream is handed on and closed by UploadFileRequestCallback. The caller
-            // never sees it.
+            // never sees it, so it is closed here if the upload throws before that callback runs.
             FileStream stream = file.OpenRead();
-            // The local file name is appended to the remote directory. For example, destination
-            // "/c/data" and file "log.txt" give "/c/data/log.txt".
-            UploadFileAsync(stream, httpScheme, destinationIP, Path.Combine(destinationPath, file.Name), overwrite, callback, state);
+            try
+            {
+                // The local file name is appended to the remote directory with a slash, whatever the
+                // local separator. For example, destination "/c/data" and file "log.txt" give
+                // "/c/data/log.txt".
+                UploadFileAsync(stream, httpScheme, destinationIP, destinationPath.TrimEnd('/') + "/" + file.Name, overwrite, callback, state);
+            }
+            catch (Exception)
+            {
+                stream.Close();
+                throw;
+            }
         }
 
         /// <summary>
@@ -1079,7 +1088,7 @@ namespace NationalInstruments.Web
             Object state)
         {
             // The flags are concatenated in a fixed order. For example, accessOnly with
-            // useTimeFile and path "/a" gives "-a -r /a".
+            // useTimeFile and path "/a" gives "-a -r /a ".
             string args = string.Empty;
 
             if (accessOnly)
@@ -1087,7 +1096,7 @@ namespace NationalInstruments.Web
             if (modOnly)
                 args += "-m ";
             if (useTimeFile)
-                args += "-r " + timeFilePath;
+                args += "-r " + timeFilePath + " ";
             if (useTimestamp)
                 args += "-t " + timestamp;
 
