@@ -453,20 +453,20 @@ namespace NationalInstruments.Web
             Dictionary<string, string> paramList = new Dictionary<string, string>();
             paramList.Add("Param1", remotePath);
             // This maps the enum to the format name the service expects in Param2.
-            string it;
+            string formatName;
             switch (format)
             {
                 case ListFormat.Text:
-                    it = "TEXT";
+                    formatName = "TEXT";
                     break;
                 case ListFormat.Html:
-                    it = "HTML";
+                    formatName = "HTML";
                     break;
                 case ListFormat.Xml:
-                    it = "XML";
+                    formatName = "XML";
                     break;
                 case ListFormat.Json:
-                    it = "JSON";
+                    formatName = "JSON";
                     break;
                 default:
                     // Only a value cast outside the defined members can reach this branch. It
@@ -474,7 +474,7 @@ namespace NationalInstruments.Web
                     throw new InvalidOperationException
                         ("Internal Error: Invalid ListFormat \"" + Enum.GetName(typeof(ListFormat), format) + "\"");
             }
-            paramList.Add("Param2", it);
+            paramList.Add("Param2", formatName);
             // The args string is sent as given. An empty string is still sent as a field.
             paramList.Add("Param3", args);
 
