@@ -232,11 +232,11 @@ namespace NationalInstruments.Web
         /// <param name="state">An additional parameter that will be provided in the callback. Can be used for customer-defined operations.</param>
         public void UploadFileAsync(Stream fileStream, string httpScheme, string destinationIP, string destinationPath, bool overwrite, Callback callback, Object state)
         {
-            string scheme = httpScheme + destinationIP + "/" + ServiceNames.Fsws + "/" + ServiceNames.UploadSingle;
+            string url = httpScheme + destinationIP + "/" + ServiceNames.Fsws + "/" + ServiceNames.UploadSingle;
 
             // This throws UriFormatException on the calling thread, before any callback is queued,
             // if the pieces do not form a valid URI.
-            Uri webURL = new Uri(scheme);
+            Uri webURL = new Uri(url);
             UploadCallbackStatus cbStatus = new UploadCallbackStatus();
             cbStatus.DataStream = fileStream;
             cbStatus.DestPath = destinationPath;
@@ -1157,9 +1157,9 @@ namespace NationalInstruments.Web
         /// </summary>
         private void KickoffDownloadRequest(string httpScheme, string destinationIP, Dictionary<string, string> paramList, Callback callback, Object state)
         {
-            string scheme = httpScheme + destinationIP + "/" + ServiceNames.Fsws + "/" + ServiceNames.DownloadSingle;
+            string url = httpScheme + destinationIP + "/" + ServiceNames.Fsws + "/" + ServiceNames.DownloadSingle;
 
-            Uri webURL = new Uri(scheme);
+            Uri webURL = new Uri(url);
             CallbackStatus cbStatus = new CallbackStatus();
             cbStatus.DoneCallback = callback;
             cbStatus.ParamList = paramList;
@@ -1191,11 +1191,11 @@ namespace NationalInstruments.Web
         /// </summary>
         private void KickoffURLEncodedRequest(string httpScheme, string destinationIP, string action, Dictionary<string, string> paramList, Callback callback, Object state)
         {
-            string scheme = httpScheme + destinationIP + "/" + ServiceNames.Fsws + "/" + action;
+            string url = httpScheme + destinationIP + "/" + ServiceNames.Fsws + "/" + action;
 
             // This throws UriFormatException on the calling thread if the pieces do not form a
             // valid URI.
-            Uri webURL = new Uri(scheme);
+            Uri webURL = new Uri(url);
             CallbackStatus cbStatus = new CallbackStatus();
             cbStatus.DoneCallback = callback;
             cbStatus.ParamList = paramList;
