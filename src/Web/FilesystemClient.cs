@@ -1276,7 +1276,7 @@ namespace NationalInstruments.Web
                 // the caller reads anything.
                 CopyStream(response.GetResponseStream(), resultStream);
                 // The stream is rewound so the reader sees the reply from its first byte.
-                resultStream.Seek(0, System.IO.SeekOrigin.Begin);
+                resultStream.Seek(0, SeekOrigin.Begin);
                 StreamReader reader = new StreamReader(resultStream);
                 // A null line means the reply body was empty. That counts as success.
                 string firstline = reader.ReadLine();
@@ -1293,7 +1293,7 @@ namespace NationalInstruments.Web
 
                 // The stream is rewound again so the callback gets the full reply, including any
                 // failure lines, starting at position zero.
-                resultStream.Seek(0, System.IO.SeekOrigin.Begin);
+                resultStream.Seek(0, SeekOrigin.Begin);
                 // The caller's callback always runs on the UI dispatcher thread, never on the
                 // network callback thread.
                 System.Windows.Deployment.Current.Dispatcher.BeginInvoke
