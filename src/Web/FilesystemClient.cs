@@ -1281,12 +1281,12 @@ namespace NationalInstruments.Web
                 // A null line means the reply body was empty. That counts as success.
                 string firstline = reader.ReadLine();
                 string errorString = "No error.";
-                int responseCode = 0;
+                int responseCode = (int)ErrorCode.NoError;
                 // The server signals failure with a first line containing "failed". The second
                 // line then carries the error text.
                 if (firstline != null && firstline.Contains("failed"))
                 {
-                    responseCode = -1;
+                    responseCode = (int)ErrorCode.GenericException;
                     // If there is no second line, the error string is null.
                     errorString = reader.ReadLine();
                 }
